@@ -91,7 +91,7 @@ namespace QStatProcessor
             {
                 _sysExt = value;
                 // Cached for log messages, so they do not call into the extension.
-                _agentID = _sysExt.ToString();
+                _agentID = _sysExt?.ToString();
             }
         }
 

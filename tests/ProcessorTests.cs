@@ -1,0 +1,210 @@
+using System.Linq;
+using QStatProcessor;
+using TCX.Configuration;
+using Xunit;
+using static QStatProcessor.Tests.ProcessorFixture;
+
+namespace QStatProcessor.Tests
+{
+    /// <summary>
+    /// One class for all the tests, since they share one processor and the Stop test must run last.
+    /// Each test has queue and extension numbers of its own.
+    /// </summary>
+    public partial class ProcessorTests : IClassFixture<ProcessorFixture>
+    {
+        readonly ProcessorFixture _fx;
+        readonly QueueStatProcessor _root = QueueStatProcessor.Root;
+
+        public ProcessorTests(ProcessorFixture fx)
+        {
+            _fx = fx;
+        }
+
+        [Fact]
+        public void Job01_Initialize_LoadsQueuesMembersAndSnapshots()
+        {
+            int qID = _fx.Queue800.GetHashCode();
+            Assert.Equal("800", _root.QueueIDToQueue[qID].Number);
+
+            AgentData local = _root.GetQueueStatus(_fx.Ext101);
+            Assert.Equal("101 Agent 101", local.Name);
+            Assert.Equal(QueueStatusType.LoggedIn, local.QStatus);
+            Assert.True(local.ParentQueuesSet.Contains(qID));
+            AgentData external = _root.GetQueueStatus(_fx.Ext102);
+            Assert.True(external.IsExternalAgent);
+            Assert.Equal("4420", external.ExternalAgentNo);
+            Assert.Equal("102 Bo Ng", external.Name);
+
+            AgentSnashot snapshot = _root.QIdToAgIDToAgSnapshot[qID][_fx.Ext101.GetHashCode()];
+            Assert.True(snapshot.IsLoggedIn);
+            Assert.Equal("101 Agent 101", snapshot.Name);
+        }
+
+        [Fact]
+        public void Job04_AgentStatistic_RaisesAgentSnapshotUpdated()
+        {
+            Extension ext = NewExtension("111");
+            Queue queue = NewQueue("810");
+            SetMembers(queue, ext);
+
+            var stat = new Statistics("T0.Q810.A111");
+            stat.Content["TotalCallsServiced"] = "3";
+            stat.Content["TotalTalkTime"] = "120";
+            stat.Content["LastLogInUtc"] = "636000000000000000";
+            stat.Content["QueueCallUID"] = "qc-4";
+            stat.Content["PollingCallUID"] = "pc-4";
+            stat.Publish();
+
+            Assert.True(WaitFor(() => _fx.AgentStats.Any(s => s.AgentID == ext.GetHashCode() && s.ServicedCalls == 3)));
+            AgentSnashot snapshot = _fx.AgentStats.First(s => s.AgentID == ext.GetHashCode());
+            Assert.Equal(queue.GetHashCode(), snapshot.QueueID);
+            Assert.Equal(120, snapshot.TotalTalkTime);
+            Assert.Equal(636000000000000000, snapshot.LastLogInUtc.Ticks);
+            Assert.Equal("qc-4", snapshot.QueueCallID);
+            Assert.Equal("pc-4", snapshot.PollingCallID);
+        }
+
+        [Fact]
+        public void Job06_GetLastAgSnapshot_BuildsMembersSnapshotOnly()
+        {
+            Extension ext = NewExtension("121");
+            Extension stranger = NewExtension("122");
+            Queue queue = NewQueue("820");
+            SetMembers(queue, ext);
+
+            AgentSnashot snapshot = _root.GetLastAgSnapshot(ext, queue);
+            Assert.Equal(ext.GetHashCode(), snapshot.AgentID);
+            Assert.Equal(queue.GetHashCode(), snapshot.QueueID);
+            Assert.Equal("121 Agent 121", snapshot.Name);
+            Assert.Same(snapshot, _root.GetLastAgSnapshot(ext, queue));
+
+            Assert.Null(_root.GetLastAgSnapshot(null, queue));
+            Assert.Null(_root.GetLastAgSnapshot(stranger, queue));
+            Assert.Contains(_fx.Log.Messages, m => m.StartsWith("Error: The provided agent is not member of any queues. Agent:122"));
+        }
+
+        [Fact]
+        public void Job07_GetQueueCallID_ByAgentNumberAndByDialedNumber()
+        {
+            Extension ext = NewExtension("131");
+            Queue queue = NewQueue("830");
+            SetMembers(queue, ext);
+            var stat = new Statistics("T0.Q830.A131");
+            stat.Content["TotalCallsServiced"] = "1";
+            stat.Content["QueueCallUID"] = "qc-7";
+            stat.Content["PollingCallUID"] = "pc-7";
+            stat.Content["DialedNumber"] = "5550107";
+            stat.Publish();
+            Assert.True(WaitFor(() => _fx.AgentStats.Any(s => s.AgentID == ext.GetHashCode())));
+
+            string queueCallID = null, agCallID = null;
+            Assert.True(_root.GetQueueCallID(queue, ext, "131", ref queueCallID, ref agCallID));
+            Assert.Equal(("qc-7", "pc-7"), (queueCallID, agCallID));
+
+            queueCallID = agCallID = null;
+            int agentID = 0;
+            Assert.False(_root.GetQueueCallID(queue, "5550999", ref queueCallID, ref agCallID, ref agentID));
+            Assert.True(_root.GetQueueCallID(queue, "5550107", ref queueCallID, ref agCallID, ref agentID));
+            Assert.Equal(("qc-7", "pc-7", ext.GetHashCode()), (queueCallID, agCallID, agentID));
+        }
+
+        [Fact]
+        public void Job08_SetQueueStatus_LogsAgentOutOfAndInToOneQueue()
+        {
+            Extension ext = NewExtension("141");
+            Queue first = NewQueue("840"), second = NewQueue("841");
+            SetMembers(first, ext);
+            SetMembers(second, ext);
+            AgentSnashot snapshot = _root.GetLastAgSnapshot(ext, first);
+            int agID = ext.GetHashCode(), qID = first.GetHashCode();
+
+            _root.SetQueueStatus(false, agID, qID, "141", "840");
+            Assert.False(snapshot.IsLoggedIn);
+            Assert.Equal("841", LoggedInQueues(ext));
+            Assert.Contains(snapshot, _fx.AgentStats);
+            Assert.True(_root.GetLastAgSnapshot(ext, second).IsLoggedIn);
+
+            _root.SetQueueStatus(true, agID, qID, "141", "840");
+            Assert.True(snapshot.IsLoggedIn);
+            Assert.Equal("841,840", LoggedInQueues(ext));
+        }
+
+        [Fact]
+        public void Job09_GetQueueStatus_GloballyLoggedOutAgentDropsItsList()
+        {
+            Extension ext = NewExtension("151", "850");
+            ext.QueueStatus = QueueStatusType.LoggedOut;
+            ext.Save();
+            Queue queue = NewQueue("850");
+            SetMembers(queue, ext);
+
+            AgentData data = _root.GetQueueStatus(ext);
+            Assert.Equal(QueueStatusType.LoggedOut, data.QStatus);
+            Assert.Null(LoggedInQueues(ext));
+            Assert.False(_root.GetLastAgSnapshot(ext, queue).IsLoggedIn);
+            Assert.Null(_root.GetQueueStatus(NewExtension("152")));
+        }
+
+        [Fact]
+        public void Job10_QueueInsertedRenumberedAndDeleted()
+        {
+            Extension ext = NewExtension("161", "860");
+            Queue queue = NewQueue("860");
+            Assert.True(WaitFor(() => _fx.QueueUpdates.Contains("860 True")));
+            SetMembers(queue, ext);
+
+            queue.Number = "861";
+            queue.Save();
+            Assert.True(WaitFor(() => _fx.QueueUpdates.Contains("861 False")));
+            Assert.Equal("861", LoggedInQueues(ext));
+
+            queue.Delete();
+            Assert.True(WaitFor(() => _fx.QueueUpdates.Contains("861 deleted")));
+            Assert.False(_root.QueueIDToQueue.ContainsKey(queue.GetHashCode()));
+            Assert.Equal("", LoggedInQueues(ext));
+            Assert.True(WaitFor(() => _root.GetQueueStatus(ext) == null));
+        }
+
+        [Fact]
+        public void Job11_ExtensionEditedJoinsLeavesAndIsDeleted()
+        {
+            Extension ext = NewExtension("171");
+            Queue queue = NewQueue("870"), other = NewQueue("871");
+            SetMembers(queue, ext);
+            Assert.True(WaitFor(() => _fx.MembUpdates.Contains("870 171 True")));
+            AgentSnashot snapshot = _root.GetLastAgSnapshot(ext, queue);
+
+            ext.FirstName = "Cy";
+            ext.Save();
+            Assert.True(WaitFor(() => snapshot.Name == "171 Cy 171" && _fx.AgentStats.Contains(snapshot)));
+
+            SetMembers(other, ext);
+            Assert.True(WaitFor(() => _fx.MembUpdates.Contains("871 171 True")));
+            SetMembers(other);
+            Assert.True(WaitFor(() => _fx.MembUpdates.Contains("871 171 False")));
+
+            ext.Delete();
+            Assert.True(WaitFor(() => _fx.MembUpdates.Contains("870 171 False")));
+            Assert.True(WaitFor(() => _root.GetQueueStatus(ext) == null));
+        }
+
+        [Fact]
+        public void Job11_GlobalQueueStatus_LogsAgentOutOfAndInToEveryQueue()
+        {
+            Extension ext = NewExtension("175");
+            Queue queue = NewQueue("875"), other = NewQueue("876");
+            SetMembers(queue, ext);
+            SetMembers(other, ext);
+            AgentSnashot first = _root.GetLastAgSnapshot(ext, queue), second = _root.GetLastAgSnapshot(ext, other);
+
+            ext.QueueStatus = QueueStatusType.LoggedOut;
+            ext.Save();
+            Assert.True(WaitFor(() => !first.IsLoggedIn && !second.IsLoggedIn));
+            Assert.False(first.IsloggedInAllQueus);
+
+            ext.QueueStatus = QueueStatusType.LoggedIn;
+            ext.Save();
+            Assert.True(WaitFor(() => first.IsLoggedIn && second.IsLoggedIn));
+        }
+    }
+}
