@@ -707,7 +707,7 @@ namespace QStatProcessor
             const string PbxIniRelPath = @"Bin\3CXPhoneSystem.ini";
             // Every value comes from the [ConfService] section of the phone system settings file.
             // A missing key becomes an empty field.
-            const string connectionStrFormat = "Server={0};Port={1};User Id={2};Password={3};Database={4};Preload Reader = true;";
+            const string connectionStrFormat = "Server={0};Port={1};User Id={2};Password={3};Database={4};";
 
             string filePath = System.IO.Path.Combine(AppPath, PbxIniRelPath);
             return string.Format(connectionStrFormat, GetPrivateProfileSectString("ConfService", "DBHost", filePath, string.Empty),

@@ -39,6 +39,13 @@ namespace QStatProcessor.Tests
             Ext102.SetProperty("EXTERNALAGENT_NUMBER", "+4420", PropertyType.HiddenFromUI, "");
             Ext102.Save();
             Queue800 = NewQueue("800", Ext101, Ext102);
+            // Read once, when the first snapshot is made: abandoned calls before it don't count.
+            new Parameter("ABQCALLSSTARTTIME", "2020/01/01 00:00:00").Save();
+            Queue920 = NewQueue("920");
+            var stat = new Statistics("T0.Q920");
+            stat.Content["CurCallsWaiting"] = "4";
+            stat.Content["TotalCallsServiced"] = "7";
+            stat.Publish();
 
             var root = QueueStatProcessor.Root;
             root.QueueStatUpdated += s => QueueStats.Enqueue(s);
@@ -53,6 +60,7 @@ namespace QStatProcessor.Tests
         public Extension Ext101 { get; }
         public Extension Ext102 { get; }
         public Queue Queue800 { get; }
+        public Queue Queue920 { get; }
         public ConcurrentQueue<QSnapshot> QueueStats { get; } = new ConcurrentQueue<QSnapshot>();
         public ConcurrentQueue<AgentSnashot> AgentStats { get; } = new ConcurrentQueue<AgentSnashot>();
         public ConcurrentQueue<string> MembUpdates { get; } = new ConcurrentQueue<string>();
