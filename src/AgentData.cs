@@ -412,8 +412,8 @@ namespace QStatProcessor
                         var qIDToAgIDToAgSnapshot = QueueStatProcessor.Root.QIdToAgIDToAgSnapshot;
                         foreach (int num in _parentQueues)
                         {
-                            // Only queues outside _loggedInQueueIDs are marked logged out here.
-                            if (!_loggedInQueueIDs.Contains(num))
+                            // The queues that were logged in are marked logged out here.
+                            if (_loggedInQueueIDs.Contains(num))
                             {
                                 try 
                                 {
@@ -513,8 +513,8 @@ namespace QStatProcessor
         {
             ThreadSafeHashSet<int> newLoggedInqSet = new ThreadSafeHashSet<int>();
 
-            // This also overwrites _loggedInQStr with the new string, but _loggedInQueueIDs is not
-            // replaced here.
+            // This also overwrites _loggedInQStr with the new string; the new set replaces
+            // _loggedInQueueIDs once the snapshots are compared.
             BuildLoggedInQs(loggedInQStr, newLoggedInqSet);
             // Check for differences
             // Agent is logged in to queue
@@ -563,6 +563,7 @@ namespace QStatProcessor
                     }
                 }
             }
+            _loggedInQueueIDs = newLoggedInqSet;
         }
 
         void CheckUpGlobalQStatus(DNProperty prop)

@@ -131,9 +131,8 @@ namespace QStatProcessor
         // Useful for debugging
         public override string ToString()
         {
-            // The first slot is always filled with an empty string.
             return string.Format("Agent Snapshot[{0}, {1}]; Answered Calls: {2}, Total Talk Time: {3}, Dropped Calls: {4}", 
-                "",
+                (Queue != null ? Queue.Number : _qID.ToString()),
                 (AgentExt != null ? AgentExt.Number : _agId.ToString()),
                 _servicedCalls, 
                 _totalTalkTime, 

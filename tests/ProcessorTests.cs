@@ -62,6 +62,7 @@ namespace QStatProcessor.Tests
             Assert.Equal(636000000000000000, snapshot.LastLogInUtc.Ticks);
             Assert.Equal("qc-4", snapshot.QueueCallID);
             Assert.Equal("pc-4", snapshot.PollingCallID);
+            Assert.Contains(_fx.Log.Messages, m => m.StartsWith("Info: Handle agent statistics event: Agent Snapshot[810, 111]"));
         }
 
         [Fact]
@@ -205,6 +206,52 @@ namespace QStatProcessor.Tests
             ext.QueueStatus = QueueStatusType.LoggedIn;
             ext.Save();
             Assert.True(WaitFor(() => first.IsLoggedIn && second.IsLoggedIn));
+        }
+
+        static void EditLoggedInQueues(Extension ext, string queues)
+        {
+            Extension saved = Saved(ext);
+            if (queues == null)
+                saved.DeleteProperty(AgentData.LoggedInQueuesPropName);
+            else
+                saved.SetProperty(AgentData.LoggedInQueuesPropName, queues, PropertyType.HiddenFromUI, "");
+            saved.Save();
+        }
+
+        /// <summary>
+        /// An agent in two queues whose LOGGED_IN_QUEUES is edited from both to the first alone.
+        /// </summary>
+        (Extension, AgentSnashot, AgentSnashot) AgentLoggedInToFirstOfTwo(string first, string second, string extNo)
+        {
+            Queue a = NewQueue(first), b = NewQueue(second);
+            Extension ext = NewExtension(extNo, first + "," + second);
+            SetMembers(a, ext);
+            SetMembers(b, ext);
+            AgentSnashot inA = _root.GetLastAgSnapshot(ext, a), inB = _root.GetLastAgSnapshot(ext, b);
+            Assert.True(inA.IsLoggedIn && inB.IsLoggedIn);
+
+            EditLoggedInQueues(ext, first);
+            Assert.True(WaitFor(() => !inB.IsLoggedIn));
+            Assert.True(inA.IsLoggedIn);
+            return (ext, inA, inB);
+        }
+
+        [Fact]
+        public void Job11_LoggedInQueuesEditedBack_LogsAgentInAgain()
+        {
+            var (ext, _, inB) = AgentLoggedInToFirstOfTwo("880", "881", "181");
+
+            EditLoggedInQueues(ext, "880,881");
+            Assert.True(WaitFor(() => inB.IsLoggedIn));
+        }
+
+        [Fact]
+        public void Job11_LoggedInQueuesDeleted_LogsAgentOutOfEveryQueue()
+        {
+            var (ext, inA, _) = AgentLoggedInToFirstOfTwo("885", "886", "186");
+
+            EditLoggedInQueues(ext, null);
+            Assert.True(WaitFor(() => !inA.IsLoggedIn));
         }
     }
 }
