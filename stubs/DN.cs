@@ -1,6 +1,5 @@
 // Stand-in for the phone system's directory numbers (namespace TCX.Configuration): queues and
 // extensions. Each object has an ID for life; every copy of it hashes to that ID.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;

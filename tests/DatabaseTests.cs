@@ -39,14 +39,6 @@ namespace QStatProcessor.Tests
                 qNum, start, noAnswerCode, failCode, dealStatus, visible);
         }
 
-        static void Publish(string statName, params (string key, string value)[] counters)
-        {
-            var stat = PhoneSystem.Root.CreateStatistics(statName);
-            foreach (var (key, value) in counters)
-                stat.Content[key] = value;
-            stat.Publish();
-        }
-
         QSnapshot WaitForQueueStat(string qNo)
         {
             Assert.True(WaitFor(() => _fx.QueueStats.Any(s => !s.IsGlobalStat && s.Queue?.Number == qNo)));

@@ -42,10 +42,7 @@ namespace QStatProcessor.Tests
             // Read once, when the first snapshot is made: abandoned calls before it don't count.
             new Parameter("ABQCALLSSTARTTIME", "2020/01/01 00:00:00").Save();
             Queue920 = NewQueue("920");
-            var stat = new Statistics("T0.Q920");
-            stat.Content["CurCallsWaiting"] = "4";
-            stat.Content["TotalCallsServiced"] = "7";
-            stat.Publish();
+            Publish("T0.Q920", ("CurCallsWaiting", "4"), ("TotalCallsServiced", "7"));
 
             var root = QueueStatProcessor.Root;
             root.QueueStatUpdated += s => QueueStats.Enqueue(s);
@@ -80,6 +77,17 @@ namespace QStatProcessor.Tests
             var queue = new Queue { Number = number, Members = members };
             queue.Save();
             return queue;
+        }
+
+        /// <summary>
+        /// Publishes the statistic with these counters changed.
+        /// </summary>
+        public static void Publish(string statName, params (string key, string value)[] counters)
+        {
+            var stat = PhoneSystem.Root.CreateStatistics(statName);
+            foreach (var (key, value) in counters)
+                stat.Content[key] = value;
+            stat.Publish();
         }
 
         /// <summary>

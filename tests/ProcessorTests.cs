@@ -47,13 +47,8 @@ namespace QStatProcessor.Tests
             Queue queue = NewQueue("810");
             SetMembers(queue, ext);
 
-            var stat = new Statistics("T0.Q810.A111");
-            stat.Content["TotalCallsServiced"] = "3";
-            stat.Content["TotalTalkTime"] = "120";
-            stat.Content["LastLogInUtc"] = "636000000000000000";
-            stat.Content["QueueCallUID"] = "qc-4";
-            stat.Content["PollingCallUID"] = "pc-4";
-            stat.Publish();
+            Publish("T0.Q810.A111", ("TotalCallsServiced", "3"), ("TotalTalkTime", "120"),
+                ("LastLogInUtc", "636000000000000000"), ("QueueCallUID", "qc-4"), ("PollingCallUID", "pc-4"));
 
             Assert.True(WaitFor(() => _fx.AgentStats.Any(s => s.AgentID == ext.GetHashCode() && s.ServicedCalls == 3)));
             AgentSnashot snapshot = _fx.AgentStats.First(s => s.AgentID == ext.GetHashCode());
@@ -90,12 +85,8 @@ namespace QStatProcessor.Tests
             Extension ext = NewExtension("131");
             Queue queue = NewQueue("830");
             SetMembers(queue, ext);
-            var stat = new Statistics("T0.Q830.A131");
-            stat.Content["TotalCallsServiced"] = "1";
-            stat.Content["QueueCallUID"] = "qc-7";
-            stat.Content["PollingCallUID"] = "pc-7";
-            stat.Content["DialedNumber"] = "5550107";
-            stat.Publish();
+            Publish("T0.Q830.A131", ("TotalCallsServiced", "1"), ("QueueCallUID", "qc-7"),
+                ("PollingCallUID", "pc-7"), ("DialedNumber", "5550107"));
             Assert.True(WaitFor(() => _fx.AgentStats.Any(s => s.AgentID == ext.GetHashCode())));
 
             string queueCallID = null, agCallID = null;
