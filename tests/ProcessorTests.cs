@@ -103,18 +103,14 @@ namespace QStatProcessor.Tests
         [Fact]
         public void Job08_SetQueueStatus_LogsAgentOutOfAndInToOneQueue()
         {
-            Extension ext = NewExtension("141");
-            Queue first = NewQueue("840"), second = NewQueue("841");
-            SetMembers(first, ext);
-            SetMembers(second, ext);
-            AgentSnashot snapshot = _root.GetLastAgSnapshot(ext, first);
+            var (ext, first, _, snapshot, inSecond) = AgentInTwoQueues("141", "840", "841");
             int agID = ext.GetHashCode(), qID = first.GetHashCode();
 
             _root.SetQueueStatus(false, agID, qID, "141", "840");
             Assert.False(snapshot.IsLoggedIn);
             Assert.Equal("841", LoggedInQueues(ext));
             Assert.Contains(snapshot, _fx.AgentStats);
-            Assert.True(_root.GetLastAgSnapshot(ext, second).IsLoggedIn);
+            Assert.True(inSecond.IsLoggedIn);
 
             _root.SetQueueStatus(true, agID, qID, "141", "840");
             Assert.True(snapshot.IsLoggedIn);
@@ -183,11 +179,7 @@ namespace QStatProcessor.Tests
         [Fact]
         public void Job11_GlobalQueueStatus_LogsAgentOutOfAndInToEveryQueue()
         {
-            Extension ext = NewExtension("175");
-            Queue queue = NewQueue("875"), other = NewQueue("876");
-            SetMembers(queue, ext);
-            SetMembers(other, ext);
-            AgentSnashot first = _root.GetLastAgSnapshot(ext, queue), second = _root.GetLastAgSnapshot(ext, other);
+            var (ext, _, _, first, second) = AgentInTwoQueues("175", "875", "876");
 
             ext.QueueStatus = QueueStatusType.LoggedOut;
             ext.Save();
@@ -210,15 +202,23 @@ namespace QStatProcessor.Tests
         }
 
         /// <summary>
+        /// A new agent, member of two new queues, with the snapshot of each.
+        /// </summary>
+        (Extension, Queue, Queue, AgentSnashot, AgentSnashot) AgentInTwoQueues(string extNo, string first, string second, string loggedInQueues = null)
+        {
+            Queue a = NewQueue(first), b = NewQueue(second);
+            Extension ext = NewExtension(extNo, loggedInQueues);
+            SetMembers(a, ext);
+            SetMembers(b, ext);
+            return (ext, a, b, _root.GetLastAgSnapshot(ext, a), _root.GetLastAgSnapshot(ext, b));
+        }
+
+        /// <summary>
         /// An agent in two queues whose LOGGED_IN_QUEUES is edited from both to the first alone.
         /// </summary>
         (Extension, AgentSnashot, AgentSnashot) AgentLoggedInToFirstOfTwo(string first, string second, string extNo)
         {
-            Queue a = NewQueue(first), b = NewQueue(second);
-            Extension ext = NewExtension(extNo, first + "," + second);
-            SetMembers(a, ext);
-            SetMembers(b, ext);
-            AgentSnashot inA = _root.GetLastAgSnapshot(ext, a), inB = _root.GetLastAgSnapshot(ext, b);
+            var (ext, _, _, inA, inB) = AgentInTwoQueues(extNo, first, second, first + "," + second);
             Assert.True(inA.IsLoggedIn && inB.IsLoggedIn);
 
             EditLoggedInQueues(ext, first);
