@@ -189,15 +189,10 @@ namespace QStatProcessor
                     Utilities.PrintLogMess(string.Format("remove agent: {0} from queue members:{1}",
                         _agentID, queue), QStatLogLevel.Info);
 
-                    // This is a substring test, so queue "12" also matches "123". The same holds
-                    // for the replacements that follow.
-                    if (_loggedInQStr != null && queue != null && _loggedInQStr.Contains(queue.Number))
+                    // Queue numbers are matched whole, so removing "12" leaves "123" listed.
+                    if (_loggedInQStr != null && queue != null && HasQNo(_loggedInQStr, queue.Number))
                     {
-                        // "10,11,12" with 11 removed: the first Replace gives "10,12", and the
-                        // second and the Trim do nothing. With 12 removed, the first Replace finds
-                        // no "12," and the second gives "10,11,", which Trim fixes.
-                        _loggedInQStr = _loggedInQStr.Replace(string.Format("{0},",
-                            queue.Number), string.Empty).Replace(queue.Number, string.Empty).Trim(',');
+                        _loggedInQStr = ReplaceQNo(_loggedInQStr, queue.Number, null);
                         updateLoggedQueues = true;
                     }
 
@@ -266,10 +261,9 @@ namespace QStatProcessor
                         }
                         // When the number is not in the string, the property is already correct
                         // and is not written.
-                        if (_loggedInQStr.Contains(qNo))
+                        if (HasQNo(_loggedInQStr, qNo))
                         {
-                            _loggedInQStr = _loggedInQStr.Replace(string.Format("{0},",
-                                    qNo), string.Empty).Replace(qNo, string.Empty).Trim(',');
+                            _loggedInQStr = ReplaceQNo(_loggedInQStr, qNo, null);
                         }
                         else
                         {
@@ -330,9 +324,8 @@ namespace QStatProcessor
                             _loggedInQueueIDs.Add(qID);
                         }
 
-                        // Substring test, so "1" counts as present when "10" is listed and the
-                        // property is not updated.
-                        if (_loggedInQStr.Contains(qNo))
+                        // Whole-number test, so "1" is added even when "10" is listed.
+                        if (HasQNo(_loggedInQStr, qNo))
                         {
                             updateProp = false;
                         }
@@ -462,15 +455,15 @@ namespace QStatProcessor
                     // If it was logged out all queues the number was not added to the string
                     if (_loggedInQStr != null)
                     {
-                        // Plain text replace: renaming "10" to "20" also turns "100" into "200".
+                        // Only the whole number is replaced: renaming "10" to "20" leaves "100".
                         // The property is rewritten with the same replace instead of being rebuilt
                         // from the cached string.
-                        _loggedInQStr = _loggedInQStr.Replace(oldQNo, newQNo).Trim(',');
+                        _loggedInQStr = ReplaceQNo(_loggedInQStr, oldQNo, newQNo);
                         DNProperty _prop = Agent.GetPropertyByName(LoggedInQueuesPropName);
                         if (_prop != null)
                         {
                             Utilities.CreateOrUpdateProp(Agent, LoggedInQueuesPropName, LoggedInQueuesPropDescr,
-                                    _prop.Value.Replace(oldQNo, newQNo));
+                                    ReplaceQNo(_prop.Value, oldQNo, newQNo));
                         }
                     }
                 }
@@ -695,6 +688,31 @@ namespace QStatProcessor
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// True when qNo is one of the numbers in the comma-separated list; "12" is not in "123".
+        /// </summary>
+        static bool HasQNo(string qStr, string qNo)
+        {
+            return Array.Exists(qStr.Split(','), _no => _no.Trim() == qNo);
+        }
+
+        /// <summary>
+        /// The comma-separated list with the number oldQNo replaced by newQNo, or dropped when
+        /// newQNo is null. Numbers are matched whole, so "12" leaves "123" as it is.
+        /// </summary>
+        static string ReplaceQNo(string qStr, string oldQNo, string newQNo)
+        {
+            System.Collections.Generic.List<string> lst = new System.Collections.Generic.List<string>();
+            foreach (string qNo in qStr.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (qNo.Trim() != oldQNo)
+                    lst.Add(qNo);
+                else if (newQNo != null)
+                    lst.Add(newQNo);
+            }
+            return string.Join(",", lst);
         }
 
         string GetAgentName()

@@ -118,6 +118,18 @@ namespace QStatProcessor.Tests
         }
 
         [Fact]
+        public void Job08_SetQueueStatus_MatchesWholeQueueNumbers()
+        {
+            var (ext, first, _, _, _) = AgentInTwoQueues("142", "84", "8400", "84,8400");
+            int agID = ext.GetHashCode(), qID = first.GetHashCode();
+
+            _root.SetQueueStatus(false, agID, qID, "142", "84");
+            Assert.Equal("8400", LoggedInQueues(ext));
+            _root.SetQueueStatus(true, agID, qID, "142", "84");
+            Assert.Equal("8400,84", LoggedInQueues(ext));
+        }
+
+        [Fact]
         public void Job09_GetQueueStatus_GloballyLoggedOutAgentDropsItsList()
         {
             Extension ext = NewExtension("151", "850");
@@ -151,6 +163,21 @@ namespace QStatProcessor.Tests
             Assert.False(_root.QueueIDToQueue.ContainsKey(queue.GetHashCode()));
             Assert.Equal("", LoggedInQueues(ext));
             Assert.True(WaitFor(() => _root.GetQueueStatus(ext) == null));
+        }
+
+        [Fact]
+        public void Job10_QueueRenumberedAndDeleted_MatchesWholeQueueNumbers()
+        {
+            var (ext, queue, _, _, _) = AgentInTwoQueues("162", "60", "6070", "60,6070");
+
+            queue.Number = "70";
+            queue.Save();
+            Assert.True(WaitFor(() => _fx.QueueUpdates.Contains("70 False")));
+            Assert.Equal("70,6070", LoggedInQueues(ext));
+
+            queue.Delete();
+            Assert.True(WaitFor(() => _fx.QueueUpdates.Contains("70 deleted")));
+            Assert.Equal("6070", LoggedInQueues(ext));
         }
 
         [Fact]
