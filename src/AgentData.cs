@@ -571,12 +571,13 @@ namespace QStatProcessor
                     _agentID), QStatLogLevel.Info);
                 // The agent is logged out in all queues, send snapshot updates with isLoggedIn = false
                 CheckAgQueueStatusForAllQueues(QueueStatProcessor.Root.QIdToAgIDToAgSnapshot, false);
+                // Logged in to none, with or without a stored list.
+                _loggedInQueueIDs.Clear();
+                _loggedInQStr = string.Empty;
                 if (prop != null)
                 {
                     try
                     {
-                        _loggedInQueueIDs.Clear();
-                        _loggedInQStr = string.Empty;
                         Agent.DeleteProperty(prop.Name);
                         Agent.Save();
                     }

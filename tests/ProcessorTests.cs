@@ -212,6 +212,9 @@ namespace QStatProcessor.Tests
             ext.Save();
             Assert.True(WaitFor(() => !first.IsLoggedIn && !second.IsLoggedIn));
             Assert.False(first.IsloggedInAllQueus);
+            Queue third = NewQueue("877");
+            SetMembers(third, ext);
+            Assert.False(_root.GetLastAgSnapshot(ext, third).IsLoggedIn);
 
             ext.QueueStatus = QueueStatusType.LoggedIn;
             ext.Save();
