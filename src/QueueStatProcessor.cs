@@ -211,8 +211,8 @@ namespace QStatProcessor
         {
             try
             {
-                // If the lock cannot be taken within OmEvSyncTimeOut milliseconds, the event is
-                // enqueued without it, so it is still recorded.
+                // If the lock cannot be taken within OmEvSyncTimeOut milliseconds, the event
+                // still waits for it, so it is never enqueued while the event thread dequeues.
                 if (Monitor.TryEnter(_syncObjModelEv, OmEvSyncTimeOut))
                 {
                     try
@@ -225,7 +225,8 @@ namespace QStatProcessor
                     }
                 }
                 else
-                    AddEventToQueue(e, evType);
+                    lock (_syncObjModelEv)
+                        AddEventToQueue(e, evType);
             }
             catch (Exception er)
             {
@@ -1097,23 +1098,27 @@ namespace QStatProcessor
         {
             try
             {
-                // The agent and its snapshot for the queue must both exist already. Otherwise
-                // nothing changes and only an error is logged.
-                if (_agIDToAgent.ContainsKey(agID) && _qIDAgIDToAgSnashot.ContainsKey(qID) && _qIDAgIDToAgSnashot[qID].ContainsKey(agID))
+                // Runs under _stopEvents, as the event handlers that change the same agent do.
+                lock (_stopEvents)
                 {
-                    AgentSnashot agSnapshot = _qIDAgIDToAgSnashot[qID][agID];
-                    agSnapshot.IsLoggedIn = logIn;
-                    AgentData agentData = _agIDToAgent[agID];
-                    if (logIn)
-                        agentData.LogInAgToQueue(qID, qNo, _qIDToQueue);
+                    // The agent and its snapshot for the queue must both exist already. Otherwise
+                    // nothing changes and only an error is logged.
+                    if (_agIDToAgent.ContainsKey(agID) && _qIDAgIDToAgSnashot.ContainsKey(qID) && _qIDAgIDToAgSnashot[qID].ContainsKey(agID))
+                    {
+                        AgentSnashot agSnapshot = _qIDAgIDToAgSnashot[qID][agID];
+                        agSnapshot.IsLoggedIn = logIn;
+                        AgentData agentData = _agIDToAgent[agID];
+                        if (logIn)
+                            agentData.LogInAgToQueue(qID, qNo, _qIDToQueue);
+                        else
+                            agentData.LogOutAgentFromQ(qID, qNo, _qIDToQueue);
+                        if (AgentSnapshotUpdated != null)
+                            AgentSnapshotUpdated(agSnapshot);
+                    }
                     else
-                        agentData.LogOutAgentFromQ(qID, qNo, _qIDToQueue);
-                    if (AgentSnapshotUpdated != null)
-                        AgentSnapshotUpdated(agSnapshot);
-                }
-                else
-                {
-                    Utilities.PrintLogMess(string.Format("Could not find agent: {0} \r\n                        of queue:{1} while trying to change queuue status to log in/out: {2}", agNo, qNo, logIn), QStatLogLevel.Error);
+                    {
+                        Utilities.PrintLogMess(string.Format("Could not find agent: {0} \r\n                        of queue:{1} while trying to change queuue status to log in/out: {2}", agNo, qNo, logIn), QStatLogLevel.Error);
+                    }
                 }
             }
             catch (Exception er)
