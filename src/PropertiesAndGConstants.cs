@@ -442,23 +442,22 @@ namespace QStatProcessor
                 {
                     BaseUnAnsweredQCalls = UnAnsweredCalls;
 
-                    NpgsqlDataReader reader = cmd.ExecuteReader();
-
-                    while (reader.Read())
+                    using (NpgsqlDataReader reader = cmd.ExecuteReader())
                     {
-                        AbandondedQCallsInitValue = reader.GetInt64(0);
-                        DealtWithAbQCallsInitvalue = reader.GetInt64(1);
+                        while (reader.Read())
+                        {
+                            AbandondedQCallsInitValue = reader.GetInt64(0);
+                            DealtWithAbQCallsInitvalue = reader.GetInt64(1);
 
-                        object stObj = reader.GetValue(2);
-                        // max() returns NULL when no rows match. In that case MinValue marks "no
-                        // abandoned call yet".
-                        if (stObj is DBNull == false)
-                            LastAbQCallTime = reader.GetDateTime(2).ToUniversalTime();
-                        else
-                            LastAbQCallTime = DateTime.MinValue;
+                            object stObj = reader.GetValue(2);
+                            // max() returns NULL when no rows match. In that case MinValue marks "no
+                            // abandoned call yet".
+                            if (stObj is DBNull == false)
+                                LastAbQCallTime = reader.GetDateTime(2).ToUniversalTime();
+                            else
+                                LastAbQCallTime = DateTime.MinValue;
+                        }
                     }
-
-                    reader.Dispose();
                 }
             }
         }
@@ -491,18 +490,17 @@ namespace QStatProcessor
 
                 lock (_lockAbCalls)
                 {
-                    NpgsqlDataReader reader = cmd.ExecuteReader();
-
-                    while (reader.Read())
+                    using (NpgsqlDataReader reader = cmd.ExecuteReader())
                     {
-                        object stObj = reader.GetValue(0);
-                        if (stObj is DBNull == false)
-                            LastAbQCallTime = reader.GetDateTime(0).ToUniversalTime();
-                        else
-                            LastAbQCallTime = DateTime.MinValue;
+                        while (reader.Read())
+                        {
+                            object stObj = reader.GetValue(0);
+                            if (stObj is DBNull == false)
+                                LastAbQCallTime = reader.GetDateTime(0).ToUniversalTime();
+                            else
+                                LastAbQCallTime = DateTime.MinValue;
+                        }
                     }
-
-                    reader.Dispose();
                 }
             }
         }
