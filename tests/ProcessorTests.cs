@@ -103,30 +103,21 @@ namespace QStatProcessor.Tests
         [Fact]
         public void Job08_SetQueueStatus_LogsAgentOutOfAndInToOneQueue()
         {
-            var (ext, first, _, snapshot, inSecond) = AgentInTwoQueues("141", "840", "841");
+            // Queue numbers are matched whole in LOGGED_IN_QUEUES: 84 is not found in 840.
+            var (ext, first, _, snapshot, inSecond) = AgentInTwoQueues("141", "84", "840");
             int agID = ext.GetHashCode(), qID = first.GetHashCode();
 
-            _root.SetQueueStatus(false, agID, qID, "141", "840");
+            _root.SetQueueStatus(false, agID, qID, "141", "84");
             Assert.False(snapshot.IsLoggedIn);
-            Assert.Equal("841", LoggedInQueues(ext));
+            Assert.Equal("840", LoggedInQueues(ext));
             Assert.Contains(snapshot, _fx.AgentStats);
             Assert.True(inSecond.IsLoggedIn);
 
-            _root.SetQueueStatus(true, agID, qID, "141", "840");
+            _root.SetQueueStatus(true, agID, qID, "141", "84");
             Assert.True(snapshot.IsLoggedIn);
-            Assert.Equal("841,840", LoggedInQueues(ext));
-        }
-
-        [Fact]
-        public void Job08_SetQueueStatus_MatchesWholeQueueNumbers()
-        {
-            var (ext, first, _, _, _) = AgentInTwoQueues("142", "84", "8400", "84,8400");
-            int agID = ext.GetHashCode(), qID = first.GetHashCode();
-
-            _root.SetQueueStatus(false, agID, qID, "142", "84");
-            Assert.Equal("8400", LoggedInQueues(ext));
-            _root.SetQueueStatus(true, agID, qID, "142", "84");
-            Assert.Equal("8400,84", LoggedInQueues(ext));
+            Assert.Equal("840,84", LoggedInQueues(ext));
+            _root.SetQueueStatus(false, agID, qID, "141", "84");
+            Assert.Equal("840", LoggedInQueues(ext));
         }
 
         [Fact]
@@ -148,36 +139,27 @@ namespace QStatProcessor.Tests
         [Fact]
         public void Job10_QueueInsertedRenumberedAndDeleted()
         {
-            Extension ext = NewExtension("161", "860");
-            Queue queue = NewQueue("860");
+            // Queue numbers are matched whole in LOGGED_IN_QUEUES: 860, and then 86, are not
+            // found in 8600.
+            Extension ext = NewExtension("161", "860,8600");
+            Queue queue = NewQueue("860"), other = NewQueue("8600");
             Assert.True(WaitFor(() => _fx.QueueUpdates.Contains("860 True")));
             SetMembers(queue, ext);
+            SetMembers(other, ext);
 
-            queue.Number = "861";
+            queue.Number = "86";
             queue.Save();
-            Assert.True(WaitFor(() => _fx.QueueUpdates.Contains("861 False")));
-            Assert.Equal("861", LoggedInQueues(ext));
+            Assert.True(WaitFor(() => _fx.QueueUpdates.Contains("86 False")));
+            Assert.Equal("86,8600", LoggedInQueues(ext));
 
             queue.Delete();
-            Assert.True(WaitFor(() => _fx.QueueUpdates.Contains("861 deleted")));
+            Assert.True(WaitFor(() => _fx.QueueUpdates.Contains("86 deleted")));
             Assert.False(_root.QueueIDToQueue.ContainsKey(queue.GetHashCode()));
+            Assert.Equal("8600", LoggedInQueues(ext));
+            other.Delete();
+            Assert.True(WaitFor(() => _fx.QueueUpdates.Contains("8600 deleted")));
             Assert.Equal("", LoggedInQueues(ext));
             Assert.True(WaitFor(() => _root.GetQueueStatus(ext) == null));
-        }
-
-        [Fact]
-        public void Job10_QueueRenumberedAndDeleted_MatchesWholeQueueNumbers()
-        {
-            var (ext, queue, _, _, _) = AgentInTwoQueues("162", "60", "6070", "60,6070");
-
-            queue.Number = "70";
-            queue.Save();
-            Assert.True(WaitFor(() => _fx.QueueUpdates.Contains("70 False")));
-            Assert.Equal("70,6070", LoggedInQueues(ext));
-
-            queue.Delete();
-            Assert.True(WaitFor(() => _fx.QueueUpdates.Contains("70 deleted")));
-            Assert.Equal("6070", LoggedInQueues(ext));
         }
 
         [Fact]
