@@ -485,44 +485,44 @@ namespace QStatProcessor
             qSnapshot.StatName = objm_stat.GetName();
             // Each counter is overwritten only when its key is present. A missing key leaves the
             // previous value in place.
-            if (objm_stat.Content.ContainsKey("CurCallsWaiting"))
-                qSnapshot.CallsInWait = Utilities.StringToInt(objm_stat.Content["CurCallsWaiting"]);
-            if (objm_stat.Content.ContainsKey("CurCallsPolling"))
-                qSnapshot.CallsInPoll = Utilities.StringToInt(objm_stat.Content["CurCallsPolling"]);
-            if (objm_stat.Content.ContainsKey("CurCallsServicing"))
-                qSnapshot.CallsServicingNow = Utilities.StringToInt(objm_stat.Content["CurCallsServicing"]);
-            if (objm_stat.Content.ContainsKey("TotalCallsIn"))
-                qSnapshot.TotalCallsIn = Utilities.StringToInt(objm_stat.Content["TotalCallsIn"]);
-            if (objm_stat.Content.ContainsKey("TotalCallsDroppedInWait"))
-                qSnapshot.DroppedInWait = Utilities.StringToInt64(objm_stat.Content["TotalCallsDroppedInWait"]);
-            if (objm_stat.Content.ContainsKey("TotalCallsDroppedInPoll"))
-                qSnapshot.CallsDroppedInPoll = Utilities.StringToInt64(objm_stat.Content["TotalCallsDroppedInPoll"]);
-            if (objm_stat.Content.ContainsKey("TotalCallbacksRequested"))
-                qSnapshot.CallsReqCallBack = Utilities.StringToInt64(objm_stat.Content["TotalCallbacksRequested"]);
-            if (objm_stat.Content.ContainsKey("TotalAgentCallsExpired"))
-                qSnapshot.CallsExpired = Utilities.StringToInt64(objm_stat.Content["TotalAgentCallsExpired"]);
-            if (objm_stat.Content.ContainsKey("TotalCallsAbandoned"))
-                qSnapshot.TotalCallsAbandoned = Utilities.StringToInt64(objm_stat.Content["TotalCallsAbandoned"]);
-            if (objm_stat.Content.ContainsKey("TotalCallsReachedMaxTime"))
-                qSnapshot.TotalCallsReachedMaxTime = Utilities.StringToInt64(objm_stat.Content["TotalCallsReachedMaxTime"]);
-            if (objm_stat.Content.ContainsKey("TotalUserRequestedEnd"))
-                qSnapshot.TotalUserRequestedEnd = Utilities.StringToInt64(objm_stat.Content["TotalUserRequestedEnd"]);
-            if (objm_stat.Content.ContainsKey("TotalTransfersFailed"))
-                qSnapshot.TotalTransfersFailed = Utilities.StringToInt64(objm_stat.Content["TotalTransfersFailed"]);
-            if (objm_stat.Content.ContainsKey("TotalCallbacksFailed"))
-                qSnapshot.TotalCallbacksFailed = Utilities.StringToInt64(objm_stat.Content["TotalCallbacksFailed"]);
-            if (objm_stat.Content.ContainsKey("TotalCallbacksServiced"))
-                qSnapshot.TotalCallbacksServiced = Utilities.StringToInt64(objm_stat.Content["TotalCallbacksServiced"]);
-            if (objm_stat.Content.ContainsKey("TotalCallsServiced"))
-                qSnapshot.CallsServiced = Utilities.StringToInt64(objm_stat.Content["TotalCallsServiced"]);
-            if (objm_stat.Content.ContainsKey("TotalNoAgentsEnded"))
-                qSnapshot.CallsDroppedByQM = Utilities.StringToInt64(objm_stat.Content["TotalNoAgentsEnded"]);
-            if (objm_stat.Content.ContainsKey("TotalServicingTime"))
-                qSnapshot.TotalTalkTime = Utilities.StringToDouble(objm_stat.Content["TotalServicingTime"]);
-            if (objm_stat.Content.ContainsKey("TotalWaitingTime"))
-                qSnapshot.TotalWaitTime = Utilities.StringToDouble(objm_stat.Content["TotalWaitingTime"]);
-            if (objm_stat.Content.ContainsKey("LongestWaitingTime"))
-                qSnapshot.LongestWaitTime = Utilities.StringToDouble(objm_stat.Content["LongestWaitingTime"]);
+            if (objm_stat.Content.ContainsKey(QueueCounter.CurCallsWaiting))
+                qSnapshot.CallsInWait = Utilities.StringToInt(objm_stat.Content[QueueCounter.CurCallsWaiting]);
+            if (objm_stat.Content.ContainsKey(QueueCounter.CurCallsPolling))
+                qSnapshot.CallsInPoll = Utilities.StringToInt(objm_stat.Content[QueueCounter.CurCallsPolling]);
+            if (objm_stat.Content.ContainsKey(QueueCounter.CurCallsServicing))
+                qSnapshot.CallsServicingNow = Utilities.StringToInt(objm_stat.Content[QueueCounter.CurCallsServicing]);
+            if (objm_stat.Content.ContainsKey(QueueCounter.TotalCallsIn))
+                qSnapshot.TotalCallsIn = Utilities.StringToInt(objm_stat.Content[QueueCounter.TotalCallsIn]);
+            if (objm_stat.Content.ContainsKey(QueueCounter.TotalCallsDroppedInWait))
+                qSnapshot.DroppedInWait = Utilities.StringToInt64(objm_stat.Content[QueueCounter.TotalCallsDroppedInWait]);
+            if (objm_stat.Content.ContainsKey(QueueCounter.TotalCallsDroppedInPoll))
+                qSnapshot.CallsDroppedInPoll = Utilities.StringToInt64(objm_stat.Content[QueueCounter.TotalCallsDroppedInPoll]);
+            if (objm_stat.Content.ContainsKey(QueueCounter.TotalCallbacksRequested))
+                qSnapshot.CallsReqCallBack = Utilities.StringToInt64(objm_stat.Content[QueueCounter.TotalCallbacksRequested]);
+            if (objm_stat.Content.ContainsKey(QueueCounter.TotalAgentCallsExpired))
+                qSnapshot.CallsExpired = Utilities.StringToInt64(objm_stat.Content[QueueCounter.TotalAgentCallsExpired]);
+            if (objm_stat.Content.ContainsKey(QueueCounter.TotalCallsAbandoned))
+                qSnapshot.TotalCallsAbandoned = Utilities.StringToInt64(objm_stat.Content[QueueCounter.TotalCallsAbandoned]);
+            if (objm_stat.Content.ContainsKey(QueueCounter.TotalCallsReachedMaxTime))
+                qSnapshot.TotalCallsReachedMaxTime = Utilities.StringToInt64(objm_stat.Content[QueueCounter.TotalCallsReachedMaxTime]);
+            if (objm_stat.Content.ContainsKey(QueueCounter.TotalUserRequestedEnd))
+                qSnapshot.TotalUserRequestedEnd = Utilities.StringToInt64(objm_stat.Content[QueueCounter.TotalUserRequestedEnd]);
+            if (objm_stat.Content.ContainsKey(QueueCounter.TotalTransfersFailed))
+                qSnapshot.TotalTransfersFailed = Utilities.StringToInt64(objm_stat.Content[QueueCounter.TotalTransfersFailed]);
+            if (objm_stat.Content.ContainsKey(QueueCounter.TotalCallbacksFailed))
+                qSnapshot.TotalCallbacksFailed = Utilities.StringToInt64(objm_stat.Content[QueueCounter.TotalCallbacksFailed]);
+            if (objm_stat.Content.ContainsKey(QueueCounter.TotalCallbacksServiced))
+                qSnapshot.TotalCallbacksServiced = Utilities.StringToInt64(objm_stat.Content[QueueCounter.TotalCallbacksServiced]);
+            if (objm_stat.Content.ContainsKey(QueueCounter.TotalCallsServiced))
+                qSnapshot.CallsServiced = Utilities.StringToInt64(objm_stat.Content[QueueCounter.TotalCallsServiced]);
+            if (objm_stat.Content.ContainsKey(QueueCounter.TotalNoAgentsEnded))
+                qSnapshot.CallsDroppedByQM = Utilities.StringToInt64(objm_stat.Content[QueueCounter.TotalNoAgentsEnded]);
+            if (objm_stat.Content.ContainsKey(QueueCounter.TotalServicingTime))
+                qSnapshot.TotalTalkTime = Utilities.StringToDouble(objm_stat.Content[QueueCounter.TotalServicingTime]);
+            if (objm_stat.Content.ContainsKey(QueueCounter.TotalWaitingTime))
+                qSnapshot.TotalWaitTime = Utilities.StringToDouble(objm_stat.Content[QueueCounter.TotalWaitingTime]);
+            if (objm_stat.Content.ContainsKey(QueueCounter.LongestWaitingTime))
+                qSnapshot.LongestWaitTime = Utilities.StringToDouble(objm_stat.Content[QueueCounter.LongestWaitingTime]);
 
 
 
@@ -591,10 +591,10 @@ namespace QStatProcessor
             // refreshed on every statistic but never raise the event on their own.
             bool changed = CheckUpAgSnapshot(objm_stat, agSnashot);
             //queue call ID parsing
-            if (objm_stat.Content.ContainsKey("QueueCallUID"))
-                agSnashot.QueueCallID = objm_stat.Content["QueueCallUID"];
-            if (objm_stat.Content.ContainsKey("PollingCallUID"))
-                agSnashot.PollingCallID = objm_stat.Content["PollingCallUID"];
+            if (objm_stat.Content.ContainsKey(AgentCounter.QueueCallUID))
+                agSnashot.QueueCallID = objm_stat.Content[AgentCounter.QueueCallUID];
+            if (objm_stat.Content.ContainsKey(AgentCounter.PollingCallUID))
+                agSnashot.PollingCallID = objm_stat.Content[AgentCounter.PollingCallUID];
             Utilities.PrintLogMess(string.Format("Handle agent statistics event: {0}", agSnashot.ToString()), QStatLogLevel.Info);
             if (changed)
             {
@@ -605,44 +605,44 @@ namespace QStatProcessor
         private bool CheckUpAgSnapshot(Statistics objm_stat, AgentSnashot agSnapshot)
         {
             bool changed = false;
-            if (objm_stat.Content.ContainsKey("TotalCallsServiced"))
+            if (objm_stat.Content.ContainsKey(AgentCounter.TotalCallsServiced))
             {
-                long servicedCalls = Utilities.StringToInt64(objm_stat.Content["TotalCallsServiced"]);
+                long servicedCalls = Utilities.StringToInt64(objm_stat.Content[AgentCounter.TotalCallsServiced]);
                 if (servicedCalls != agSnapshot.ServicedCalls)
                 {
                     agSnapshot.ServicedCalls = servicedCalls;
                     changed = true;
                 }
             }
-            if (objm_stat.Content.ContainsKey("TotalTalkTime"))
+            if (objm_stat.Content.ContainsKey(AgentCounter.TotalTalkTime))
             {
-                double talkTime = Utilities.StringToDouble(objm_stat.Content["TotalTalkTime"]);
+                double talkTime = Utilities.StringToDouble(objm_stat.Content[AgentCounter.TotalTalkTime]);
                 if (talkTime != agSnapshot.TotalTalkTime)
                 {
                     agSnapshot.TotalTalkTime = talkTime;
                     changed = true;
                 }
             }
-            if (objm_stat.Content.ContainsKey("TotalTimesRefused"))
+            if (objm_stat.Content.ContainsKey(AgentCounter.TotalTimesRefused))
             {
-                long droppedCalls = Utilities.StringToInt64(objm_stat.Content["TotalTimesRefused"]);
+                long droppedCalls = Utilities.StringToInt64(objm_stat.Content[AgentCounter.TotalTimesRefused]);
                 if (droppedCalls != agSnapshot.DroppedCalls)
                 {
                     agSnapshot.DroppedCalls = droppedCalls;
                     changed = true;
                 }
             }
-            if (objm_stat.Content.ContainsKey("LastLogInUtc"))
+            if (objm_stat.Content.ContainsKey(AgentCounter.LastLogInUtc))
             {
                 // The value is read as DateTime ticks. A non-numeric value throws here, and the
                 // exception is caught and logged by the caller.
-                DateTime lastLogUtcIn = new DateTime(Convert.ToInt64(objm_stat.Content["LastLogInUtc"]));
+                DateTime lastLogUtcIn = new DateTime(Convert.ToInt64(objm_stat.Content[AgentCounter.LastLogInUtc]));
                 if (lastLogUtcIn != agSnapshot.LastLogInUtc)
                 { agSnapshot.LastLogInUtc = lastLogUtcIn; changed = true; }
             }
-            if (objm_stat.Content.ContainsKey("LastLogOutUtc"))
+            if (objm_stat.Content.ContainsKey(AgentCounter.LastLogOutUtc))
             {
-                DateTime lastLogUtcOut = new DateTime(Convert.ToInt64(objm_stat.Content["LastLogOutUtc"]));
+                DateTime lastLogUtcOut = new DateTime(Convert.ToInt64(objm_stat.Content[AgentCounter.LastLogOutUtc]));
                 if (lastLogUtcOut != agSnapshot.LastLogOutUtc)
                 { agSnapshot.LastLogOutUtc = lastLogUtcOut; changed = true; }
             }
@@ -1028,10 +1028,10 @@ namespace QStatProcessor
                 string statName = string.Format("T0.Q{0}.A{1}", queue.Number, agNo);
                 Statistics stat = GetStatByName(statName);
                 //this is optimization where agent is logged out and pause with no calls servicing and waiting - the stat for agent queue is null
-                if (stat.Content.ContainsKey("QueueCallUID"))
+                if (stat.Content.ContainsKey(AgentCounter.QueueCallUID))
                 {
-                    queueCallID = stat.Content["QueueCallUID"];
-                    if (stat.Content.ContainsKey("PollingCallUID")) agCallID = stat.Content["PollingCallUID"];
+                    queueCallID = stat.Content[AgentCounter.QueueCallUID];
+                    if (stat.Content.ContainsKey(AgentCounter.PollingCallUID)) agCallID = stat.Content[AgentCounter.PollingCallUID];
                     else agCallID = null;
                     return true;
                 }
@@ -1071,10 +1071,10 @@ namespace QStatProcessor
                                     string statName = string.Format("T0.Q{0}.A{1}", queue.Number, ext.Number);
                                     Statistics stat = GetStatByName(statName);
                                     agentID = agData.ID;
-                                    if (stat.Content.TryGetValue("DialedNumber", out string dnumber) && dialedNumber.Equals(dnumber) && stat.Content.ContainsKey("QueueCallUID"))
+                                    if (stat.Content.TryGetValue(AgentCounter.DialedNumber, out string dnumber) && dialedNumber.Equals(dnumber) && stat.Content.ContainsKey(AgentCounter.QueueCallUID))
                                     {
-                                        queueCallID = stat.Content["QueueCallUID"];
-                                        if (stat.Content.ContainsKey("PollingCallUID")) agCallID = stat.Content["PollingCallUID"];
+                                        queueCallID = stat.Content[AgentCounter.QueueCallUID];
+                                        if (stat.Content.ContainsKey(AgentCounter.PollingCallUID)) agCallID = stat.Content[AgentCounter.PollingCallUID];
                                         else agCallID = null;
                                         return true;
                                     }
