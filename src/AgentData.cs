@@ -361,27 +361,27 @@ namespace QStatProcessor
                 {
                     // Check for name changes
                     string name = GetAgentName();
-                    bool sendIzProtoMess = false;
+                    bool sendSnapshotUp = false;
                     // Ckek if the external line number has been modified 
                     var externalAgentNo = GetExternalAgentNo();
                     if (externalAgentNo != ExternalAgentNo)
                     {
                         ExternalAgentNo = externalAgentNo;
-                        sendIzProtoMess = true;
+                        sendSnapshotUp = true;
                     }
 
                     // Only a flag for the snapshot update; _qStatus itself is changed later in
                     // CheckUpGlobalQStatus.
                     if (_qStatus != Agent.QueueStatus)
                     {
-                        sendIzProtoMess = true;
+                        sendSnapshotUp = true;
                     }
                     if (name != Name)
                     {
                         Name = name;
-                        sendIzProtoMess = true;
+                        sendSnapshotUp = true;
                     }
-                    if (sendIzProtoMess)
+                    if (sendSnapshotUp)
                     {
                         UpAgentSnapshot();
                     }
