@@ -45,15 +45,13 @@ namespace QStatProcessor
 
             try
             {
-                DNProperty _prop = null;
-
                 // The mere presence of the external-number property marks the agent as external.
-                IsExternalAgent = (_prop = agent.GetPropertyByName(ExternalAgPropName)) != null;
+                IsExternalAgent = agent.GetPropertyByName(ExternalAgPropName) != null;
 
                 // IsExternalAgent must be set first, because both helpers branch on it.
                 ExternalAgentNo = GetExternalAgentNo();
                 Name = GetAgentName();
-                _prop = agent.GetPropertyByName(LoggedInQueuesPropName);
+                DNProperty _prop = agent.GetPropertyByName(LoggedInQueuesPropName);
                 // A globally logged-out agent has no per-queue list; the stale property is deleted
                 // so a later global log-in starts from the "all queues" state.
                 if (_qStatus == QueueStatusType.LoggedOut)
@@ -685,7 +683,7 @@ namespace QStatProcessor
                     var qID = queue.GetHashCode();
                     if (!loggedInQueues.Contains(qID))
                     {
-                        loggedInQueues.Add(queue.GetHashCode());
+                        loggedInQueues.Add(qID);
                     }
                 }
             }
@@ -741,7 +739,7 @@ namespace QStatProcessor
             }
             catch (Exception _ex)
             {
-                Utilities.PrintLogMess($"An error occurred while building agent name", QStatLogLevel.Error);
+                Utilities.PrintLogMess("An error occurred while building agent name", QStatLogLevel.Error);
                 Utilities.PrintException(_ex);
             }
             // Returns null when name building fails, which ChekUpAgData then sees as a name

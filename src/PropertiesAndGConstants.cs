@@ -513,8 +513,7 @@ namespace QStatProcessor
                 // no data. Example: 600 s over 4 serviced calls gives 150 s.
                 if (_totalTalkTime != double.MaxValue && _servicedCalls != 0)
                 {
-                    double av = _totalTalkTime / _servicedCalls;
-                    return av;
+                    return _totalTalkTime / _servicedCalls;
                 }
                 else
                     return 0;
@@ -534,8 +533,7 @@ namespace QStatProcessor
                     if (allCalls == 0)
                         return 0;
 
-                    double av = _totalWaitTime / allCalls;
-                    return av;
+                    return _totalWaitTime / allCalls;
                 }
                 else
                     return 0;

@@ -367,7 +367,7 @@ namespace QStatProcessor
                     {
                         if (er.GetType() != typeof(System.Threading.ThreadAbortException))
                         {
-                            Utilities.PrintLogMess(string.Format("An error appeared while processing the following event"), QStatLogLevel.Error);
+                            Utilities.PrintLogMess("An error appeared while processing the following event", QStatLogLevel.Error);
                             Utilities.PrintException(er);
                         }
                     }
@@ -407,8 +407,7 @@ namespace QStatProcessor
         {
             if (notifEv.ConfObject is Statistics)
             {
-                Statistics stat = notifEv.ConfObject as Statistics;
-                ProcessQueueStatiscsEv(notifEv, stat, evType);
+                ProcessQueueStatiscsEv(notifEv, notifEv.ConfObject as Statistics, evType);
                 return;
             }
             if (evType == OmEvType.Delete && notifEv.ConfObject is DN)
@@ -432,14 +431,13 @@ namespace QStatProcessor
             {
                 lock (_stopEvents)
                 {
-                    Statistics stat = ev.ConfObject as Statistics;
-                    string statName = stat.GetName();
+                    string statName = om_stat.GetName();
                     if (statName.StartsWith("T0.Q"))
                     {
                         // Statistic names take the forms "T0.Q<queue>" and "T0.Q<queue>.A<agent>".
                         // Any name containing ".A" is routed as an agent statistic.
-                        if (statName.Contains(".A")) HandleAgentSnapshot(stat, true);
-                        else HandleQueueStat(stat, true);
+                        if (statName.Contains(".A")) HandleAgentSnapshot(om_stat, true);
+                        else HandleQueueStat(om_stat, true);
                     }
                 }
             }

@@ -110,8 +110,7 @@ namespace QStatProcessor.SafeCollections
                 // The lock is entered inside the try, so if entering fails the finally still tries
                 // to exit a lock that was never taken.
                 _dictionaryLock.EnterReadLock();
-                var copyCollection = new List<T>(_hashSet);
-                return copyCollection.GetEnumerator();
+                return new List<T>(_hashSet).GetEnumerator();
             }
             finally
             {
@@ -129,8 +128,7 @@ namespace QStatProcessor.SafeCollections
                 try
                 {
                     _dictionaryLock.EnterReadLock();
-                    var copyCollection = new List<T>(_hashSet);
-                    return copyCollection;
+                    return new List<T>(_hashSet);
                 }
                 finally
                 {
