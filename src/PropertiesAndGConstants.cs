@@ -7,7 +7,6 @@ using System.Globalization;
 using Npgsql;
 using TCX.Configuration;
 using System.Threading;
-using System.Linq.Expressions;
 
 namespace QStatProcessor
 {

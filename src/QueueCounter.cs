@@ -1,7 +1,3 @@
-using System.CodeDom;
-using System.Collections.Concurrent;
-using System.Data.SqlClient;
-
 namespace QStatProcessor
 {
     /// <summary>

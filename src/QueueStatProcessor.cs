@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using TCX.Configuration;
 using System.Threading;
 using QStatProcessor.SafeCollections;

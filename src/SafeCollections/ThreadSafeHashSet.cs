@@ -3,8 +3,6 @@ using System.Linq;
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading;
-using System.Net.Sockets;
-using QStatProcessor;
 using System.Diagnostics;
 
 namespace QStatProcessor.SafeCollections
