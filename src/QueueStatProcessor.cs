@@ -17,9 +17,6 @@ namespace QStatProcessor
         public delegate void QueueMembUpdatedEvHandler(Queue queue, DN dn, bool added);
         #endregion
         #region fields
-        /// <summary>
-        /// 5000 fits in a ushort, whose maximum is 65535.
-        /// </summary>
         internal static ushort sTimeOutForUpdate = 5000;//time out in miliseconds
         private const int OmEvSyncTimeOut = 4000;
         private const int OmEvsDelay = 1000;
